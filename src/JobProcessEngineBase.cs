@@ -120,9 +120,9 @@ namespace Brimerel.Xcalibur.Service.Module.Queue
         /// <inheritdoc />
         public virtual void Stop()
         {
-            // The Status check is repeated inside the loop because the query is lazy and statuses
-            // can change while it is being enumerated.
-            var runningItems = CurrentJobs.Where(j => j.Status == JobItemStatus.RUNNING);
+            // The running items are copied first: a cancelled job can leave CurrentJobs while this
+            // loop runs. Its status is checked again because it can change meanwhile.
+            var runningItems = CurrentJobs.Where(j => j.Status == JobItemStatus.RUNNING).ToList();
             foreach (var runningItem in runningItems)
             {
                 if (runningItem.Status == JobItemStatus.RUNNING && CancellationTokenDictionary.TryGetValue(runningItem.Id, out var cancellationTokenSource))
