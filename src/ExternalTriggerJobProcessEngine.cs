@@ -66,7 +66,7 @@ namespace Brimerel.Xcalibur.Service.Module.Queue
             // The identity order expression keeps stored jobs in the order persistence returns
             // them; the null abort expression selects the default set of executing and
             // pause-pending jobs.
-            JobCollectionManager.Init(path, null, jobItems => jobItems);
+            JobCollectionManager.Init(path, jobItems => jobItems, null);
             base.Init();
         }
 

@@ -521,15 +521,17 @@ namespace Brimerel.Xcalibur.Service.Module.Queue
         /// <param name="argument">Event argument.</param>
         private void OnProgress(ProgressChangedEventArgs argument)
         {
-            // BeginInvoke runs handlers asynchronously on the delegate. This call is not supported
-            // on .NET Core and later runtimes.
-            ProgressChangedEvent?.BeginInvoke(this, argument, null, null);
+            // The handlers run asynchronously on a pool task, which, unlike the delegate's
+            // BeginInvoke, works with any number of handlers and on every runtime.
+            Task.Run(() => ProgressChangedEvent?.Invoke(this, argument));
         }
 
         protected override void Dispose(bool disposing)
         {
-            // The engine disposes the shared collection manager, even though that manager is a
-            // container singleton.
+            // The engine detaches from the queue and disposes the shared collection manager, even
+            // though that manager is a container singleton.
+            if (JobCollectionManager?.CurrentJobs is INotifyCollectionChanged collection)
+                collection.CollectionChanged -= JobCollectionChanged;
             if (JobCollectionManager is IDisposable d)
                 d.Dispose();
         }

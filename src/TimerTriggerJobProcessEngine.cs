@@ -13,6 +13,7 @@ namespace Brimerel.Xcalibur.Service.Module.Queue
     internal class TimerTriggerJobProcessEngine : JobProcessEngineBase
     {
         private Timer _timer;
+        private volatile Boolean _isStopped;
         private readonly Object _lock = new Object();
 
         public TimerTriggerJobProcessEngine(IJobCollectionManager jobCollectionManager, IJobExecutorFactory jobExecutorFactory, ILoggerFactory loggerFactory)
@@ -45,6 +46,7 @@ namespace Brimerel.Xcalibur.Service.Module.Queue
         /// <inheritdoc />
         public override void Stop()
         {
+            _isStopped = true;
             _timer.Enabled = false;
             base.Stop();
         }
@@ -52,6 +54,7 @@ namespace Brimerel.Xcalibur.Service.Module.Queue
         /// <inheritdoc />
         public override void Resume()
         {
+            _isStopped = false;
             _timer.Enabled = true;
         }
 
@@ -78,7 +81,7 @@ namespace Brimerel.Xcalibur.Service.Module.Queue
                 System.Threading.Monitor.Enter(_lock);
                 // The timer is paused while scheduling so that overlapping Elapsed events on pool
                 // threads do not pile up.
-                _timer.Stop();
+                _timer?.Stop();
 
                 if (CurrentJobs.Count <= 0 || JobExecutorFactory is null)
                     return;
@@ -89,9 +92,9 @@ namespace Brimerel.Xcalibur.Service.Module.Queue
             finally
             {
                 // The null check matters because Dispose clears _timer while a tick may still be
-                // inside this method. This also restarts a timer that Stop disabled during the
-                // tick.
-                _timer?.Start();
+                // inside this method. A Stop during the tick keeps the timer off until Resume.
+                if (!_isStopped)
+                    _timer?.Start();
                 System.Threading.Monitor.Exit(_lock);
             }
             
@@ -103,8 +106,11 @@ namespace Brimerel.Xcalibur.Service.Module.Queue
             // _timer is cleared before disposal so that a tick already running does not restart
             // it.
             _timer = null;
-            t.Elapsed -= TimerElapsed;
-            t.Dispose();
+            if (t != null)
+            {
+                t.Elapsed -= TimerElapsed;
+                t.Dispose();
+            }
             base.Dispose(disposing);
         }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using Brimerel.Xcalibur.Common.Models.Queue;
 using Brimerel.Xcalibur.Common.Models.WorkItem;
 using Brimerel.Xcalibur.Service.Contracts;
@@ -18,6 +19,8 @@ namespace Brimerel.Xcalibur.Service.Module.Queue.Tests
         {
             using (var host = new Host())
             {
+                var secondHandlerCalls = 0;
+                host.Engine.ProgressChangedEvent += (sender, e) => Interlocked.Increment(ref secondHandlerCalls);
                 var job = host.Submit("ok");
                 Assert.Equal(JobItemStatus.READY, Assert.Single(host.Engine.CurrentJobs).Status);
                 Assert.Contains(host.Changes, c => c.Operation == ChangeOperation.ADD && c.JobItem.Id == job.Id && c.Position == 0);
@@ -28,6 +31,7 @@ namespace Brimerel.Xcalibur.Service.Module.Queue.Tests
                 Assert.Equal(JobItemStatus.RUNNING, host.StatusesOf(job.Id).First());
                 Assert.Equal("done " + job.Id, host.Statuses.First(s => s.Status == JobItemStatus.FINISHED).Message);
                 Assert.True(Host.Until(() => host.Progress.Any(p => p.JobId == job.Id && p.Percentage == 100)));
+                Assert.True(Host.Until(() => secondHandlerCalls == 1));
                 Assert.Empty(host.Engine.CurrentJobs);
                 Assert.Contains(host.Changes, c => c.Operation == ChangeOperation.REMOVE && c.JobItem.Id == job.Id);
             }
@@ -162,6 +166,20 @@ namespace Brimerel.Xcalibur.Service.Module.Queue.Tests
                 Assert.Equal(JobItemStatus.READY, low.Status);
                 host.Release();
                 Assert.True(Host.Until(() => host.StatusesOf(low.Id).Contains(JobItemStatus.FINISHED)));
+
+                // A Stop that lands during a tick keeps the poll off until Resume.
+                host.Engine.StatusChangedEvent += (sender, e) =>
+                {
+                    if (e.Status == JobItemStatus.RUNNING)
+                        host.Engine.Stop();
+                };
+                var first = host.Submit("ok");
+                Assert.True(Host.Until(() => host.StatusesOf(first.Id).Contains(JobItemStatus.FINISHED)));
+                var second = host.Submit("ok");
+                Thread.Sleep(1500);
+                Assert.Equal(JobItemStatus.READY, second.Status);
+                host.Engine.Resume();
+                Assert.True(Host.Until(() => host.StatusesOf(second.Id).Contains(JobItemStatus.FINISHED)));
             }
         }
     }

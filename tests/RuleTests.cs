@@ -66,6 +66,16 @@ namespace Brimerel.Xcalibur.Service.Module.Queue.Tests
             Assert.Equal(JobItemStatus.Aborted, executing.Status);
             Assert.Equal(JobItemStatus.Aborted, pausePending.Status);
             Assert.Equal(2, persistence.GetCurrentJobItems().Count());
+
+            // The engine's Init keeps the stored order and aborts only the jobs left running.
+            var stored = new InMemoryJobPersistence();
+            var left = Stored(stored, JobItemStatus.Executing, JobPriority.Normal);
+            var waiting = Stored(stored, JobItemStatus.Waiting, JobPriority.Normal);
+            var engine = new ExternalTriggerJobProcessEngine(new JobCollectionManager(stored, NullLoggerFactory.Instance),
+                null, NullLoggerFactory.Instance);
+            engine.Init();
+            Assert.Equal(new[] {waiting}, engine.CurrentJobs);
+            Assert.Equal(JobItemStatus.Aborted, left.Status);
         }
 
         [Fact]
