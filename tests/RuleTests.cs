@@ -67,7 +67,7 @@ namespace Brimerel.Xcalibur.Service.Module.Queue.Tests
             Assert.Equal(JobItemStatus.Aborted, pausePending.Status);
             Assert.Equal(2, persistence.GetCurrentJobItems().Count());
 
-            // The engine's Init keeps the stored order and aborts only the jobs left running.
+            // The engine's Init keeps stored waiting jobs and aborts only the jobs left running.
             var stored = new InMemoryJobPersistence();
             var left = Stored(stored, JobItemStatus.Executing, JobPriority.Normal);
             var waiting = Stored(stored, JobItemStatus.Waiting, JobPriority.Normal);
