@@ -15,14 +15,11 @@ namespace Brimerel.Xcalibur.Service.Module.Queue
             switch (typeKey)
             {
                 case "CommonAcquireXItem":
-                    var commonWorkItem = Newtonsoft.Json.JsonConvert.DeserializeObject<CommonWorkItem>(json);
-                    return commonWorkItem;
+                    return Newtonsoft.Json.JsonConvert.DeserializeObject<CommonWorkItem>(json);
                 case "StandardItem":
-                    var standardWorkItem = Newtonsoft.Json.JsonConvert.DeserializeObject<StandardWorkItem>(json);
-                    return standardWorkItem;
+                    return Newtonsoft.Json.JsonConvert.DeserializeObject<StandardWorkItem>(json);
             }
-            var defaultWorkItem = Newtonsoft.Json.JsonConvert.DeserializeObject<DefaultWorkItem>(json);
-            return defaultWorkItem;
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<DefaultWorkItem>(json);
         }
     }
 }

@@ -284,7 +284,6 @@ namespace Brimerel.Xcalibur.Service.Module.Queue
                     IJobExecutor executor = null;
 
                     Task<string> task = null;
-                    string result = null;
                     try
                     {
                         if (JobExecutorFactory != null)
@@ -295,10 +294,7 @@ namespace Brimerel.Xcalibur.Service.Module.Queue
                             executor = container.Value;
                             // This is the long running code
                             task = executor.Process(item, cancellationTokenSource.Token, progress);
-                            result = await task;
-                            results = result;
-                            result = null;
-                            executor = null;
+                            results = await task;
                         }
                         else
                         {
