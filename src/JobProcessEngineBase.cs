@@ -349,8 +349,8 @@ namespace Brimerel.Xcalibur.Service.Module.Queue
                         if (task.Status == TaskStatus.Faulted)
                         {
                             // There were exceptions in the processing. Report the error.
-                            var taskMesage = task.Exception != null ? task.Exception.Message : "Task Faulted";
-                            var message = "Job " + item.Id + " Error : " + taskMesage;
+                            var taskMessage = task.Exception != null ? task.Exception.Message : "Task Faulted";
+                            var message = "Job " + item.Id + " Error : " + taskMessage;
                             var exception = new Exception(message);
                             Logger.LogError(exception, nameof(RunAJob));
                             SetItemStatus(item, JobItemStatus.ERROR, exception.Message);
@@ -470,8 +470,8 @@ namespace Brimerel.Xcalibur.Service.Module.Queue
             }
             catch (Exception e)
             {
-                var s = "Job " + item.Id + " error : " + e.Message;
-                var exception = new Exception(s, e);
+                var errorMessage = "Job " + item.Id + " error : " + e.Message;
+                var exception = new Exception(errorMessage, e);
                 Logger.LogError(exception, nameof(SetItemStatus));
             }
             // The event is raised even if SetStatus failed. The args read the item's current

@@ -24,10 +24,10 @@ namespace Brimerel.Xcalibur.Service.Module.Queue
         public override void Init()
         {
             var commonApplicationData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            var fPath = Path.Combine(commonApplicationData, "Brimerel", "Xcalibur", "QueueData");
+            var path = Path.Combine(commonApplicationData, "Brimerel", "Xcalibur", "QueueData");
             // Queue order: highest priority first, then the most recently submitted among jobs of
             // equal priority.
-            JobCollectionManager.Init(fPath, jobItems => jobItems.OrderByDescending(j => j.Priority).ThenByDescending(j => j.SubmitTime));
+            JobCollectionManager.Init(path, jobItems => jobItems.OrderByDescending(j => j.Priority).ThenByDescending(j => j.SubmitTime));
             // The timer polls once per second for READY jobs.
             _timer = new Timer(1000);
             _timer.Elapsed += TimerElapsed;
