@@ -283,7 +283,7 @@ namespace Brimerel.Xcalibur.Service.Module.Queue
                     }
 
                     // A larger numeric priority ranks ahead, so such jobs are skipped.
-                    if ((int) c.Priority > (int) jobItem.Priority)
+                    if (c.Priority > jobItem.Priority)
                     {
                         continue;
                     }
