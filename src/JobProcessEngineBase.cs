@@ -88,7 +88,7 @@ namespace Brimerel.Xcalibur.Service.Module.Queue
         /// <inheritdoc />
         public virtual Boolean CheckIsReady()
         {
-            // Does notthing by default. Just return true.
+            // Does nothing by default. Just return true.
             return true;
         }
 
