@@ -6,11 +6,11 @@ using Brimerel.Xcalibur.Service.Contracts.Queue;
 namespace Brimerel.Xcalibur.Service.Module.Queue
 {
     /// <inheritdoc />
-    [ExcludeFromCodeCoverage]
     /// <summary>
     /// These are the Queue service module registrations.
     /// Add registrations of interfaces that belong to the Queue service module here.
     /// </summary>
+    [ExcludeFromCodeCoverage]
     public class Module : global::Autofac.Module
     {
         protected override void Load(ContainerBuilder builder)
